@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using Bee.Core;
 using Bee.Tools;
 using NiceIO;
-using Unity.IL2CPP.Api;
 using Unity.IL2CPP.Bee.BuildLogic;
 using UnityEditor.iOS;
 using UnityEditor.iOS.Xcode;
@@ -177,7 +176,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
         var symlinkType = SymlinkType.None;
         // user copy code instead for this extensions
         if (!m_iOSConfig.CopyPluginsCodeInsteadOfSymlink)
-            symlinkType = absPath.HasExtension(".m", ".mm", ".cpp", ".cc", ".c", ".h", ".xib", ".swift", ".storyboard") ? SymlinkType.HardLink : SymlinkType.Symlink;
+            symlinkType = absPath.HasExtension(".m", ".mm", ".cpp", ".cc", ".c", ".h", ".xib", ".swift", ".storyboard") ? SymlinkType.XcodeReference : SymlinkType.Symlink;
 
         var file = new IncludedFile
         {
@@ -210,9 +209,9 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
             .Concat(SetupIcons())
             .Concat(SetupPluginPNGFiles())
             .Concat(SetupOnDemandResources())
+            .Concat(SetupEntitlementsFile())
             .ToArray()
             .Concat(SetupXCodeProject())
-            .Concat(SetupEntitlementsFile())
             .Concat(SetupXCodeScheme())
             .Concat(SetupEditorBuildOutput())
             .Where(p => p != null);
@@ -474,7 +473,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
             {
                 NPath splashSrcPath = PickFirstExisting(
                     $"{PlayerBuildConfig.StagingArea}/{splash.xcodeFile}",
-                    $"{PlayerBuildConfig.PlayerPackage}/SpashScreens/{splash.defaultSource}");
+                    $"{PlayerBuildConfig.PlayerPackage}/SplashScreens/{splash.defaultSource}");
 
                 if (splashSrcPath != null)
                 {
@@ -513,13 +512,13 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
 
         if (iPhoneLandscapeSplash == null)
         {
-            if (m_iOSConfig.AvailableOrientationSet.Select(o => o.Contains("UIInterfaceOrientationLandscape")).Count() > 0)
+            if (m_iOSConfig.AvailableOrientationSet.Where(o => o.Contains("UIInterfaceOrientationLandscape")).Count() > 0)
                 PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning("Landscape iPhone launch screen image not provided");
         }
 
         if (iPhonePortraitSplash == null)
         {
-            if (m_iOSConfig.AvailableOrientationSet.Select(o => o.Contains("UIInterfaceOrientationPortrait")).Count() > 0)
+            if (m_iOSConfig.AvailableOrientationSet.Where(o => o.Contains("UIInterfaceOrientationPortrait")).Count() > 0)
                 PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning("Portrait iPhone launch screen image not provided");
         }
 
@@ -615,7 +614,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
                 var name = image.Attribute("name").Value;
                 var path = new NPath($"{sbPath.Parent}/{name}");
                 if (path.FileExists())
-                    splashScreenFiles[new NPath($"{DestinationPath}/{name}")] = path;
+                    splashScreenFiles[new NPath(name)] = path;
                 else
                 {
                     PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning($"Could not find '{name}' referenced in '{sbPath}', is it in the same directory?");

@@ -6,8 +6,6 @@ using NiceIO;
 using PlayerBuildProgramLibrary;
 using PlayerBuildProgramLibrary.Data;
 using BeeBuildProgramCommon.Data;
-using PlayerBuildProgramLibrary.SourceFileClassification;
-using static PlayerBuildProgramLibrary.PlayerBuildProgramCommon;
 using Bee.Core;
 using Bee.Tools;
 using UnityEditor.iOS.Xcode;

@@ -1,0 +1,1 @@
+// Stand-in for the editor's template native plugin graphics header.

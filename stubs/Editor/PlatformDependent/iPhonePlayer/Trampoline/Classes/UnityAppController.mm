@@ -1,0 +1,1 @@
+// Stand-in for the editor's template application controller.

@@ -1,0 +1,1 @@
+// Stand-in for the runtime source of the base library (main header).
