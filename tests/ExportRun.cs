@@ -61,6 +61,20 @@ internal sealed class ExportRun : IDisposable
         return output.ToString();
     }
 
+    /// <summary>Points EditorTrampoline at a copy of the template; gives the copy's path.</summary>
+    public string CopyTrampoline()
+    {
+        var source = Path.Combine(RepoRoot, "stubs/Editor/PlatformDependent/iPhonePlayer/Trampoline");
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(m_Temp, "Trampoline", Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+        iOS(c => c["EditorTrampoline"] = "../Trampoline");
+        return Path.Combine(m_Temp, "Trampoline");
+    }
+
     public string Read(string relativePath) => File.ReadAllText(Path.Combine(Output, relativePath));
 
     public bool Exists(string relativePath) => Path.Exists(Path.Combine(Output, relativePath));
