@@ -81,6 +81,19 @@ internal sealed class ExportRun : IDisposable
         return doc.root;
     }
 
+    /// <summary>An Info.plist value as text (true, 2, [a,b], {k=v}), or null.</summary>
+    public string Plist(string key) => Text(InfoPlist()[key]);
+
+    private static string Text(PlistElement e) => e switch
+    {
+        PlistElementString s => s.value,
+        PlistElementBoolean b => b.value ? "true" : "false",
+        PlistElementInteger i => i.value.ToString(),
+        PlistElementArray a => $"[{string.Join(",", a.values.Select(Text))}]",
+        PlistElementDict d => $"{{{string.Join(",", d.values.Select(v => v.Key + "=" + Text(v.Value)))}}}",
+        _ => null,
+    };
+
     public void Dispose() => Directory.Delete(m_Temp, true);
 
     private static string FindRepoRoot()

@@ -29,7 +29,7 @@ namespace NiceIO
                     segments.Add(s);
             }
             m_Segments = segments.ToArray();
-            m_Path = m_Root + string.Join("/", m_Segments);
+            m_Path = m_Root == "" && m_Segments.Length == 0 ? "." : m_Root + string.Join("/", m_Segments);
         }
 
         public static implicit operator NPath(string path) => path == null ? null : new NPath(path);
@@ -49,8 +49,8 @@ namespace NiceIO
         public static bool operator ==(NPath a, NPath b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(NPath a, NPath b) => !(a == b);
 
-        // The file system calls take "." for the empty (current directory) path.
-        private string IOPath => m_Path == "" ? "." : m_Path;
+        // The empty relative path is "." (the current directory), so "{Parent}/{name}" stays relative.
+        private string IOPath => m_Path;
 
         public bool IsRoot => m_Root != "";
         public bool IsRelative => !IsRoot;
@@ -63,7 +63,7 @@ namespace NiceIO
             extensions.Any(e => string.Equals(e.TrimStart('.'), Extension, System.StringComparison.OrdinalIgnoreCase));
 
         public NPath Combine(params NPath[] append) =>
-            append.Aggregate(this, (a, b) => a.m_Path == "" ? b : new NPath(a.m_Path + "/" + b.m_Path));
+            append.Aggregate(this, (a, b) => a.m_Path == "." ? b : new NPath(a.m_Path + "/" + b.m_Path));
 
         public NPath MakeAbsolute() => IsRoot ? this : CurrentDirectory.Combine(this);
 
