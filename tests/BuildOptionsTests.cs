@@ -28,9 +28,7 @@ public class BuildOptionsTests
     public void DevelopmentAndIl2CppOptions()
     {
         using var run = new ExportRun();
-        // Each library holds its own name, showing which one was taken.
-        foreach (var lib in Directory.GetFiles(run.CopyTrampoline() + "/Libraries", "*.a"))
-            File.WriteAllText(lib, Path.GetFileName(lib));
+        run.NameLibraries();
         run.Settings("PlayerBuildConfig", c => c["Development"] = true);
         run.Settings("Il2CppConfig", c => { c["AllowDebugging"] = true; c["GcIncremental"] = true; });
         run.iOS(c => { c["ScriptCallOptimizationFastButNoExceptions"] = true; c["EnableInternalProfiler"] = true; c["RenderExtraFrameOnPause"] = true; });

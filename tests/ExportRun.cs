@@ -37,11 +37,8 @@ internal sealed class ExportRun : IDisposable
     /// <summary>Uses a trampoline copy whose engine libraries (empty in stubs/) hold their names.</summary>
     public void NameLibraries()
     {
-        var source = Path.Combine(RepoRoot, "stubs/Editor/PlatformDependent/iPhonePlayer/Trampoline");
-        CopyDirectory(source, Path.Combine(m_Temp, "Trampoline")); // leaves Libraries/ out
-        foreach (var file in Directory.GetFiles(source + "/Libraries"))
-            WriteFile("../Trampoline/Libraries/" + Path.GetFileName(file), file.EndsWith(".h") ? File.ReadAllText(file) : Path.GetFileName(file));
-        iOS(c => c["EditorTrampoline"] = "../Trampoline");
+        foreach (var lib in Directory.GetFiles(CopyTrampoline() + "/Libraries").Where(f => !f.EndsWith(".h")))
+            File.WriteAllText(lib, Path.GetFileName(lib));
     }
 
     public void WriteFile(string relativePath, string text)
