@@ -29,6 +29,7 @@ namespace NiceIO
                     segments.Add(s);
             }
             m_Segments = segments.ToArray();
+            // The empty relative path is "." (the current directory), so "{Parent}/{name}" stays relative.
             m_Path = m_Root == "" && m_Segments.Length == 0 ? "." : m_Root + string.Join("/", m_Segments);
         }
 
@@ -49,8 +50,6 @@ namespace NiceIO
         public static bool operator ==(NPath a, NPath b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(NPath a, NPath b) => !(a == b);
 
-        // The empty relative path is "." (the current directory), so "{Parent}/{name}" stays relative.
-        private string IOPath => m_Path;
 
         public bool IsRoot => m_Root != "";
         public bool IsRelative => !IsRoot;
@@ -84,11 +83,11 @@ namespace NiceIO
             return new NPath(string.Join("/", Enumerable.Repeat("..", b.m_Segments.Length - common).Concat(a.m_Segments.Skip(common))));
         }
 
-        public bool FileExists() => File.Exists(IOPath);
-        public bool DirectoryExists() => Directory.Exists(IOPath);
+        public bool FileExists() => File.Exists(m_Path);
+        public bool DirectoryExists() => Directory.Exists(m_Path);
         public bool Exists() => FileExists() || DirectoryExists();
-        public string ReadAllText() => File.ReadAllText(IOPath);
-        public string[] ReadAllLines() => File.ReadAllLines(IOPath);
+        public string ReadAllText() => File.ReadAllText(m_Path);
+        public string[] ReadAllLines() => File.ReadAllLines(m_Path);
 
         // Listings are `this` combined with each entry's relative path, sorted; a missing folder gives none.
         public IEnumerable<NPath> Files(bool recurse = false) => FilesIfExists("*", recurse);
@@ -99,8 +98,8 @@ namespace NiceIO
         {
             if (!DirectoryExists())
                 return new NPath[0];
-            return enumerate(IOPath, pattern, recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
-                .Select(e => Combine(Path.GetRelativePath(IOPath, e)))
+            return enumerate(m_Path, pattern, recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+                .Select(e => Combine(Path.GetRelativePath(m_Path, e)))
                 .OrderBy(p => p.m_Path, System.StringComparer.Ordinal)
                 .ToArray();
         }

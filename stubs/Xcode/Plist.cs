@@ -1,6 +1,5 @@
 // Stand-in for the host's Xcode plist API: PlistDocument and its elements, read from and written to XML
 // property lists through plist-cil.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -51,12 +50,8 @@ namespace UnityEditor.iOS.Xcode
                     return new PlistElementBoolean(n.ToBool());
                 case NSNumber n when n.isInteger():
                     return new PlistElementInteger(n.ToLong());
-                case NSNumber n:
-                    return new PlistElementReal(n.ToDouble());
-                case NSDate date:
-                    return new PlistElementDate(date.Date);
                 default:
-                    // <data> and other kinds are passed through unchanged
+                    // reals, dates, <data> and other kinds are passed through unchanged
                     return new PlistElementOther(obj);
             }
         }
@@ -134,20 +129,6 @@ namespace UnityEditor.iOS.Xcode
         public long value;
         public PlistElementInteger(long v) { value = v; }
         internal override NSObject ToNS() { return new NSNumber(value); }
-    }
-
-    public class PlistElementReal : PlistElement
-    {
-        public double value;
-        public PlistElementReal(double v) { value = v; }
-        internal override NSObject ToNS() { return new NSNumber(value); }
-    }
-
-    public class PlistElementDate : PlistElement
-    {
-        public DateTime value;
-        public PlistElementDate(DateTime v) { value = v; }
-        internal override NSObject ToNS() { return new NSDate(value); }
     }
 
     class PlistElementOther : PlistElement
