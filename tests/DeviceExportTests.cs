@@ -11,6 +11,7 @@ public class DeviceExportTests
 
         Assert.True(run.Exists("Classes/UnityAppController.mm"));
         Assert.False(run.Exists("Classes/DynamicLibEngineAPI.mm"));
+        Assert.DoesNotContain("DynamicLibEngineAPI.mm", run.ProjectText);
         foreach (var file in new[] { "Libraries/libiPhone-lib.a", "Libraries/libil2cpp.a", "Libraries/baselib.a",
             "Libraries/libil2cpp/il2cpp-api.h", "Libraries/external/baselib/Include/Baselib.h",
             "Classes/Native/Assembly-CSharp.cpp", "Classes/Native/GeneratedMethods.h", "Data/data.unity3d",

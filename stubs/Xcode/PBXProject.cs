@@ -261,10 +261,13 @@ namespace UnityEditor.iOS.Xcode
                     array.RemoveAt(i);
         }
 
-        // Points the reference at another file; its name, and so its project path, stays.
+        // Points the reference at another file; its name, and so its project path, stays. A file the project
+        // doesn't have is left out.
         public void ReplaceFile(string guid, string newPath)
         {
             var file = Obj(guid);
+            if (file == null)
+                return;
             file["name"] = new NSString(NameOf(file));
             file["path"] = new NSString(newPath);
             file["sourceTree"] = new NSString(Path.IsPathRooted(newPath) ? "<absolute>" : "SOURCE_ROOT");
