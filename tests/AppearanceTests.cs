@@ -72,11 +72,11 @@ public class AppearanceTests
             Assert.Equal("ipad", run.Read("LaunchScreen-iPad.png"));
         }
 
-        // A custom xib has no storyboard keys. Without Shared.png, Default takes the PlayerPackage's image.
+        // A custom xib has no storyboard keys; example/'s empty path names none. Without Shared.png, Default takes the PlayerPackage's image.
         using (var run = Export(2, 0))
         {
-            run.iOS(c => c["IPhoneLaunchScreenCustomXibPath"] = "Missing.xib");
             Assert.Contains("Warning: Custom xib file for iPhone does not exist", run.Run());
+            Assert.False(run.Exists("LaunchScreen-iPhone.xib"));
             Assert.Contains("PNG", run.Read("LaunchScreen-iPad.png"));
             Assert.Equal("LaunchScreen-iPad", run.Plist("UILaunchStoryboardName"));
             Assert.Null(run.Plist("UILaunchStoryboardName~iphone"));

@@ -13,9 +13,11 @@ namespace NiceIO
         private readonly string m_Root;        // "/" (or a drive) when rooted, else ""
         private readonly string[] m_Segments;
         private readonly string m_Path;
+        private readonly bool m_Empty;         // made from "": names nothing that exists
 
         public NPath(string path)
         {
+            m_Empty = path == "";
             path = path.Replace('\\', '/');
             m_Root = Path.GetPathRoot(path) ?? "";
             var segments = new List<string>();
@@ -83,8 +85,8 @@ namespace NiceIO
             return new NPath(string.Join("/", Enumerable.Repeat("..", b.m_Segments.Length - common).Concat(a.m_Segments.Skip(common))));
         }
 
-        public bool FileExists() => File.Exists(m_Path);
-        public bool DirectoryExists() => Directory.Exists(m_Path);
+        public bool FileExists() => !m_Empty && File.Exists(m_Path);
+        public bool DirectoryExists() => !m_Empty && Directory.Exists(m_Path);
         public bool Exists() => FileExists() || DirectoryExists();
         public string ReadAllText() => File.ReadAllText(m_Path);
         public string[] ReadAllLines() => File.ReadAllLines(m_Path);
