@@ -19,10 +19,12 @@ namespace PlayerBuildProgramLibrary
 
         public static NPath SetupCopyFile(NPath dest, NPath src) => CopyTool.Instance().Setup(dest, src);
 
-        // The link holds target as given; a relative target is relative to the link's folder.
+        // The link holds target as given; a relative target is relative to the link's folder. The file it
+        // points to is the link's input, so a generated target is built first.
         public static NPath SetupSymlink(NPath target, NPath link)
         {
-            Backend.Current.Register(link, () => File.CreateSymbolicLink(link.ToString(), target.ToString()));
+            var input = target.IsRelative ? link.Parent.Combine(target) : target;
+            Backend.Current.Register(link, () => File.CreateSymbolicLink(link.ToString(), target.ToString()), input);
             return link;
         }
     }

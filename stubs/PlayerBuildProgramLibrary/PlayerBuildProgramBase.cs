@@ -32,6 +32,8 @@ namespace PlayerBuildProgramLibrary
             m_Context = new Context { InputData = new ObjectsFromDisk(args[0]) };
             PlayerBuildConfig = m_Context.InputData.Get<PlayerBuildConfig>();
             EditorConfig = m_Context.InputData.Get<ConfigurationData>();
+            // The editor hands its source code path on as an absolute path.
+            EditorConfig.UnitySourceCodePath = Path.GetFullPath(EditorConfig.UnitySourceCodePath);
             Il2CppConfig = m_Context.InputData.Get<Il2CppConfig>();
         }
 
