@@ -118,7 +118,7 @@ public class iOSXcodeProject : PBXProject
         return srcPath.IsChildOf(NPath.CurrentDirectory) && dstPath.IsChildOf(NPath.CurrentDirectory.Parent);
     }
 
-    private static PBXSourceTree GetSourceTreeForPath(NPath path) => path.IsRoot ? PBXSourceTree.Absolute : PBXSourceTree.Source;
+    private static PBXSourceTree GetSourceTreeForPath(NPath path) => !path.IsRelative ? PBXSourceTree.Absolute : PBXSourceTree.Source;
 
     private void Sort()
     {
@@ -519,6 +519,10 @@ public class iOSXcodeProject : PBXProject
             if (iOSConfig.Simulator)
             {
                 ldflagsToAdd.Add($"-Wl,-exported_symbol,_il2cpp_*");
+            }
+            else
+            {
+                ldflagsToRemove.Add($"-Wl,-exported_symbol,_il2cpp_*");
             }
 
             cflagsToAdd.Add($"-fno-strict-overflow");

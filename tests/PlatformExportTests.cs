@@ -33,8 +33,8 @@ public class PlatformExportTests
         // A device export appended afterwards takes them out again.
         run.iOS(c => { c["Simulator"] = false; c["AppendMode"] = true; });
         run.Run();
-        Assert.DoesNotContain("SIMULATOR=1", run.ProjectText);
-        Assert.DoesNotContain("dynamic_lookup", run.ProjectText);
+        foreach (var gone in new[] { "SIMULATOR=1", "dynamic_lookup", "exported_symbol" })
+            Assert.DoesNotContain(gone, run.ProjectText);
     }
 
     [Fact]
