@@ -77,8 +77,8 @@ public class iOSXcodeProject : PBXProject
         m_MainAndTestTargets =  new[] { m_MainTarget, m_TestTarget };
         m_AllProjectTargets = new[] {m_FrameworkTarget, m_MainTarget, m_TestTarget, m_ProjectTarget};
 
-        var oldIl2CppFilesGuids = GetGroupChildrenFilesRefs("Classes/Native");
-        var oldMainTargetFilesGuids = new[]
+        var oldIl2CppFiles = GetGroupChildrenFilesRefs("Classes/Native");
+        var oldMainTargetFiles = new[]
         {
             "LaunchScreen-iPad.xib",
             "LaunchScreen-iPhone.xib",
@@ -91,7 +91,7 @@ public class iOSXcodeProject : PBXProject
         // m_OldFiles is the snapshot of pre-existing IL2CPP sources and launch screen assets;
         // m_FilesToRemove starts as a copy and shrinks as AddFile re-adds entries, so whatever
         // remains at write time was not re-added and is removed.
-        m_OldFiles = new HashSet<NPath>(oldIl2CppFilesGuids.Union(GetFileRefsByProjectPaths(oldMainTargetFilesGuids)).ToNPaths());
+        m_OldFiles = new HashSet<NPath>(oldIl2CppFiles.Union(GetFileRefsByProjectPaths(oldMainTargetFiles)).ToNPaths());
         m_FilesToRemove = new HashSet<NPath>(m_OldFiles);
 
         if (!appendMode)
@@ -282,17 +282,17 @@ public class iOSXcodeProject : PBXProject
         return $"iPhone {profileTypeKey}";
     }
 
-    private string GetTargetDeviceFamily(iOSPlayerBuildConfig m_iOSConfig)
+    private string GetTargetDeviceFamily(iOSPlayerBuildConfig iOSConfig)
     {
         // Values follow Xcode's TARGETED_DEVICE_FAMILY numbering; iPhone plus iPad yields "1,2",
         // and tvOS is considered only when neither iPhone nor iPad is enabled.
-        if (m_iOSConfig.IPadEnabled && m_iOSConfig.IPhoneEnabled)
+        if (iOSConfig.IPadEnabled && iOSConfig.IPhoneEnabled)
             return "1,2";
-        else if (m_iOSConfig.IPhoneEnabled)
+        else if (iOSConfig.IPhoneEnabled)
             return "1";
-        else if (m_iOSConfig.IPadEnabled)
+        else if (iOSConfig.IPadEnabled)
             return "2";
-        else if (m_iOSConfig.TvOSEnabled)
+        else if (iOSConfig.TvOSEnabled)
             return "3";
 
         // Reached when no device family is enabled at all, which stops the build instead of
@@ -481,13 +481,13 @@ public class iOSXcodeProject : PBXProject
             // avoids adding it twice on repeated runs.
             RemoveFile(FindFileGuidByProjectPath("Libraries/libiPhone-lib.a"));
             var lib = FindFileGuidByProjectPath("Libraries/libiPhone-lib.dylib");
-            var s = copyFiles[AddCopyFilesBuildPhase(m_FrameworkTarget, "Copy Shared Libraries", "", "6")];
-            var copyFileData = FindFrameworkByFileGuid(s, lib);
+            var copyPhase = copyFiles[AddCopyFilesBuildPhase(m_FrameworkTarget, "Copy Shared Libraries", "", "6")];
+            var copyFileData = FindFrameworkByFileGuid(copyPhase, lib);
             if (copyFileData == null)
             {
                 copyFileData = PBXBuildFileData.CreateFromFile(lib, false, null);
                 BuildFilesAdd(m_FrameworkTarget, copyFileData);
-                s.files.AddGUID(copyFileData.guid);
+                copyPhase.files.AddGUID(copyFileData.guid);
                 copyFileData.codeSignOnCopy = true;
             }
         }
