@@ -181,7 +181,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
         var file = new IncludedFile
         {
             sourcePath = absPath,
-            destinationPath = (NPath)GetPluginDestinationPath("Libraries", path),
+            destinationPath = GetPluginDestinationPath("Libraries", path),
             shouldAddToProject = ShouldAddPluginToProject(path),
             symlinkType = symlinkType,
             compileFlags = compileFlags,
@@ -196,7 +196,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
     {
         // ToArray forces every earlier step to run before SetupXCodeProject. Those steps add their
         // files to the Xcode project, and the write must come after all of them.
-        var outputs = base.SetupPlayerBuild()
+        return base.SetupPlayerBuild()
             // targets
             .Concat(SetupTrampoline())
             .Concat(SetupIl2CppSources())
@@ -215,8 +215,6 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
             .Concat(SetupXCodeScheme())
             .Concat(SetupEditorBuildOutput())
             .Where(p => p != null);
-
-        return outputs;
     }
 
     /// <summary>
@@ -513,13 +511,13 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
         if (iPhoneLandscapeSplash == null)
         {
             if (m_iOSConfig.AvailableOrientationSet.Where(o => o.Contains("UIInterfaceOrientationLandscape")).Count() > 0)
-                PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning("Landscape iPhone launch screen image not provided");
+                EmitWarning("Landscape iPhone launch screen image not provided");
         }
 
         if (iPhonePortraitSplash == null)
         {
             if (m_iOSConfig.AvailableOrientationSet.Where(o => o.Contains("UIInterfaceOrientationPortrait")).Count() > 0)
-                PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning("Portrait iPhone launch screen image not provided");
+                EmitWarning("Portrait iPhone launch screen image not provided");
         }
 
         var data = new LaunchScreenUpdater.XibWithBackgroundData();
@@ -559,9 +557,9 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
 
         // Keys are destination paths relative to the project and values are source paths. A null
         // image source here results in a project reference only.
-        splashScreenFiles[(NPath)("LaunchScreen-iPhone.storyboard")] = TextFile.Setup($"{m_Artifacts}/LaunchScreen-iPhone.storyboard", content);
-        splashScreenFiles[(NPath)("LaunchScreen-iPhonePortrait.png")] = iPhonePortraitSplash;
-        splashScreenFiles[(NPath)("LaunchScreen-iPhoneLandscape.png")] = iPhoneLandscapeSplash;
+        splashScreenFiles["LaunchScreen-iPhone.storyboard"] = TextFile.Setup($"{m_Artifacts}/LaunchScreen-iPhone.storyboard", content);
+        splashScreenFiles["LaunchScreen-iPhonePortrait.png"] = iPhonePortraitSplash;
+        splashScreenFiles["LaunchScreen-iPhoneLandscape.png"] = iPhoneLandscapeSplash;
     }
 
     private void AddLaunchScreenFilesiPadWithBackground(iOSLaunchScreenType type, Dictionary<NPath, NPath> splashScreenFiles)
@@ -571,7 +569,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
             $"{PlayerBuildConfig.StagingArea}/Shared.png",
             $"{PlayerBuildConfig.StagingArea}/LaunchScreenImage-transparent.png");
         if (iPadSplash == null)
-            PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning("iPad launch screen image not provided");
+            EmitWarning("iPad launch screen image not provided");
 
         var data = new LaunchScreenUpdater.XibWithBackgroundData();
         if (iPadSplash != null)
@@ -598,8 +596,8 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
             content = LaunchScreenUpdater.UpdateStringForBackgroundConstant(iPadSrcPath.ReadAllText(), data, ImageIdiom.iPad);
         }
 
-        splashScreenFiles[(NPath)("LaunchScreen-iPad.storyboard")] = TextFile.Setup($"{m_Artifacts}/LaunchScreen-iPad.storyboard", content);
-        splashScreenFiles[(NPath)("LaunchScreen-iPad.png")] = iPadSplash;
+        splashScreenFiles["LaunchScreen-iPad.storyboard"] = TextFile.Setup($"{m_Artifacts}/LaunchScreen-iPad.storyboard", content);
+        splashScreenFiles["LaunchScreen-iPad.png"] = iPadSplash;
     }
 
     private void AddLaunchScreenFilesCustomStoryboardImpl(NPath sbPath, Dictionary<NPath, NPath> splashScreenFiles)
@@ -617,7 +615,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
                     splashScreenFiles[new NPath(name)] = path;
                 else
                 {
-                    PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning($"Could not find '{name}' referenced in '{sbPath}', is it in the same directory?");
+                    EmitWarning($"Could not find '{name}' referenced in '{sbPath}', is it in the same directory?");
                 }
             }
         }
@@ -643,9 +641,9 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
                 // image, or with the built-in default image when the staging area has no
                 // Shared.png.
                 case ImageAndBackground:
-                    splashScreenFiles[(NPath)("LaunchScreen-iPhone.storyboard")] = $"{splashScreensDir}/LaunchScreeniPhoneDefault.storyboard";
-                    splashScreenFiles[(NPath)("LaunchScreen-iPhonePortrait.png")] = defaultSplashScreen;
-                    splashScreenFiles[(NPath)("LaunchScreen-iPhoneLandscape.png")] = defaultSplashScreen;
+                    splashScreenFiles["LaunchScreen-iPhone.storyboard"] = $"{splashScreensDir}/LaunchScreeniPhoneDefault.storyboard";
+                    splashScreenFiles["LaunchScreen-iPhonePortrait.png"] = defaultSplashScreen;
+                    splashScreenFiles["LaunchScreen-iPhoneLandscape.png"] = defaultSplashScreen;
                     break;
                 case iOSLaunchScreenType.ImageAndBackgroundRelative:
                 case iOSLaunchScreenType.ImageAndBackgroundConstant:
@@ -656,11 +654,11 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
                     // A missing custom xib only produces a warning. The xib is then left out of
                     // the project entirely.
                     if (!xibPath.Exists())
-                        PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning("Custom xib file for iPhone does not exist");
-                    else splashScreenFiles[(NPath)("LaunchScreen-iPhone.xib")] = xibPath;
+                        EmitWarning("Custom xib file for iPhone does not exist");
+                    else splashScreenFiles["LaunchScreen-iPhone.xib"] = xibPath;
                     break;
                 case iOSLaunchScreenType.CustomStoryboard:
-                    splashScreenFiles[(NPath)("LaunchScreen-iPhone.storyboard")] = m_iOSConfig.IPhoneLaunchScreenCustomStoryboardPath;
+                    splashScreenFiles["LaunchScreen-iPhone.storyboard"] = m_iOSConfig.IPhoneLaunchScreenCustomStoryboardPath;
                     AddLaunchScreenFilesCustomStoryboardImpl(m_iOSConfig.IPhoneLaunchScreenCustomStoryboardPath, splashScreenFiles);
                     break;
             }
@@ -673,8 +671,8 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
             {
                 case iOSLaunchScreenType.Default:
                 case ImageAndBackground:
-                    splashScreenFiles[(NPath)("LaunchScreen-iPad.storyboard")] = $"{splashScreensDir}/LaunchScreeniPadDefault.storyboard";
-                    splashScreenFiles[(NPath)("LaunchScreen-iPad.png")] = defaultSplashScreen;
+                    splashScreenFiles["LaunchScreen-iPad.storyboard"] = $"{splashScreensDir}/LaunchScreeniPadDefault.storyboard";
+                    splashScreenFiles["LaunchScreen-iPad.png"] = defaultSplashScreen;
                     break;
                 case iOSLaunchScreenType.ImageAndBackgroundRelative:
                 case iOSLaunchScreenType.ImageAndBackgroundConstant:
@@ -683,11 +681,11 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
                 case iOSLaunchScreenType.CustomXib:
                     NPath xibPath = m_iOSConfig.IPadLaunchScreenCustomXibPath;
                     if (!xibPath.Exists())
-                        PlayerBuildProgramLibrary.PlayerBuildProgramBase.EmitWarning("Custom xib file for iPad does not exist");
-                    else splashScreenFiles[(NPath)("LaunchScreen-iPad.xib")] = xibPath;
+                        EmitWarning("Custom xib file for iPad does not exist");
+                    else splashScreenFiles["LaunchScreen-iPad.xib"] = xibPath;
                     break;
                 case iOSLaunchScreenType.CustomStoryboard:
-                    splashScreenFiles[(NPath)("LaunchScreen-iPad.storyboard")] = m_iOSConfig.IPadLaunchScreenCustomStoryboardPath;
+                    splashScreenFiles["LaunchScreen-iPad.storyboard"] = m_iOSConfig.IPadLaunchScreenCustomStoryboardPath;
                     AddLaunchScreenFilesCustomStoryboardImpl(m_iOSConfig.IPadLaunchScreenCustomStoryboardPath, splashScreenFiles);
                     break;
             }
@@ -696,7 +694,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
         // The null source only registers the asset catalog in the project. SetupIcons copies its
         // contents.
         if (m_iOSConfig.TvOSEnabled)
-            splashScreenFiles[(NPath)("UnityImages.xcassets")] = null;
+            splashScreenFiles["UnityImages.xcassets"] = null;
 
         // Every launch screen file goes to the main app target.
         foreach (var f in splashScreenFiles)
@@ -857,8 +855,8 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
         if (!m_iOSConfig.TvOSEnabled)
         {
             // A custom xib gets no launch storyboard keys.
-            bool hasIPhoneSplash = m_iOSConfig.IPhoneEnabled && m_iOSConfig.IPhoneLaunchScreenType != (int)iOSPlayerBuildProgram.iOSLaunchScreenType.CustomXib;
-            bool hasIPadSplash = m_iOSConfig.IPadEnabled && m_iOSConfig.IPadLaunchScreenType != (int)iOSPlayerBuildProgram.iOSLaunchScreenType.CustomXib;
+            bool hasIPhoneSplash = m_iOSConfig.IPhoneEnabled && m_iOSConfig.IPhoneLaunchScreenType != (int)iOSLaunchScreenType.CustomXib;
+            bool hasIPadSplash = m_iOSConfig.IPadEnabled && m_iOSConfig.IPadLaunchScreenType != (int)iOSLaunchScreenType.CustomXib;
             if (hasIPhoneSplash)
             {
                 rootDict.SetString("UILaunchStoryboardName", "LaunchScreen-iPhone");
@@ -1067,7 +1065,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
             {
                 // The asset path is preferred for the destination so that the folder layout inside
                 // Libraries or Frameworks matches the project.
-                yield return AddProjectFile(pluginPath, GetPluginDestinationPath("Frameworks", plugin?.AssetPath != null ? (NPath)plugin.AssetPath : pluginDest), plugin?.AddToEmbeddedBinaries ?? false);
+                yield return AddProjectFile(pluginPath, GetPluginDestinationPath("Frameworks", plugin?.AssetPath != null ? plugin.AssetPath : pluginDest), plugin?.AddToEmbeddedBinaries ?? false);
             }
             else
             {
@@ -1081,7 +1079,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramLibrary.PlayerBuildProgra
         }
         else
         {
-            yield return AddProjectPlugin(plugin?.AssetPath != null ? (NPath)plugin.AssetPath : pluginDest, pluginPath.MakeAbsolute(),
+            yield return AddProjectPlugin(plugin?.AssetPath != null ? plugin.AssetPath : pluginDest, pluginPath.MakeAbsolute(),
                 plugin?.CompileFlags, plugin?.AddToEmbeddedBinaries ?? false);
         }
     }

@@ -154,7 +154,7 @@ public class iOSXcodeProject : PBXProject
         return guid;
     }
 
-    private void SortGroup(UnityEditor.iOS.Xcode.PBX.PBXGroupData group, HashSet<string> sortedGuids)
+    private void SortGroup(PBXGroupData group, HashSet<string> sortedGuids)
     {
         // Guards against visiting a group twice, so a group reachable from more than one parent is
         // sorted once and a cycle in the group tree cannot recurse forever.
@@ -166,7 +166,7 @@ public class iOSXcodeProject : PBXProject
         // Groups sort before file references because of the "0_" and "1_" prefixes, then by name
         // and path; anything that is neither a group nor a file falls back to its raw GUID,
         // keeping the order deterministic between runs.
-        group.children = new UnityEditor.iOS.Xcode.PBX.GUIDList(group.children.OrderBy(GUIDSortPath).ToList());
+        group.children = new GUIDList(group.children.OrderBy(GUIDSortPath).ToList());
 
         sortedGuids.Add(group.guid);
 
@@ -234,8 +234,7 @@ public class iOSXcodeProject : PBXProject
             // depending on extension.
             var resultFileGuid = AddFile(relativePathToAdd.ToString(SlashMode.Forward), GetProjectPath(file).ToString(SlashMode.Forward), GetSourceTreeForPath(relativePathToAdd));
 
-            var resultTargetGuid = file.targetGuid;
-            var buildFile = BuildFilesGetForSourceFile(resultTargetGuid, resultFileGuid);
+            var buildFile = BuildFilesGetForSourceFile(file.targetGuid, resultFileGuid);
             // For plugins already in the target's build phase, the flags are replaced rather than
             // a second build entry being added.
             if (file.isPlugin && buildFile != null)
@@ -245,7 +244,7 @@ public class iOSXcodeProject : PBXProject
             }
             else
             {
-                AddFileToBuildWithFlags(resultTargetGuid, resultFileGuid, file.compileFlags);
+                AddFileToBuildWithFlags(file.targetGuid, resultFileGuid, file.compileFlags);
             }
 
             if (file.shouldAddToEmbeddedBinaries)
@@ -629,8 +628,7 @@ public class iOSXcodeProject : PBXProject
         if (playerBuildConfig.InstallIntoBuildsFolder)
         {
             string xcodeSourceProject = "", targetName = "";
-            var isSimulator = iOSConfig.Simulator;
-            var cpuArchitecture = isSimulator ? "X64" : "";
+            var cpuArchitecture = iOSConfig.Simulator ? "X64" : "";
 
             if (iOSConfig.TvOSEnabled)
             {
